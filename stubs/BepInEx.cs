@@ -40,24 +40,26 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly FileIniDataParser _parser = new();
+        private readonly IniData _data;
 
+        /// <summary>The file is read once, here; a missing file counts as empty.</summary>
         public ConfigFile(string path)
         {
             _path = path;
             _parser.Parser.Configuration.CommentString = "#";
+            _data = _parser.Parser.Parse(File.Exists(path) ? File.ReadAllText(path) : "");
         }
 
         /// <summary>The file's value where it has the key; else the default, written into the file
         /// under [section] with the description as a comment.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            IniData data = _parser.Parser.Parse(File.Exists(_path) ? File.ReadAllText(_path) : "");
-            string text = data[section][key];
+            string text = _data[section][key];
             if (text != null) return new ConfigEntry<T> { Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) };
-            data[section].AddKey(key, Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
-            data[section].GetKeyData(key).Comments.Add("# " + description);
+            _data[section].AddKey(key, Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
+            _data[section].GetKeyData(key).Comments.Add("# " + description);
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            _parser.WriteFile(_path, data);
+            _parser.WriteFile(_path, _data);
             return new ConfigEntry<T> { Value = defaultValue };
         }
     }
