@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using Assets.Scripts.Actors;
 using Assets.Scripts.Actors.Enemies;
+using Assets.Scripts.Actors.Player;
 using Assets.Scripts.Inventory__Items__Pickups.Weapons;
 using UnityEngine;
 using Zenlania;
@@ -14,9 +15,10 @@ using Zenlania.Example;
 if (args.Length != 1) { Console.Error.WriteLine("usage: Example <script>"); return 1; }
 Host.LoadPlugin();
 var health = Host.SpawnPlayer((PlayerCharacter)Plugin.UID);
-Animator animator = MyPlayerAnimator();
+Animator animator = MyPlayer.Instance.playerRenderer.animator;
 WeaponBase gravefang = Host.Weapon((Weapons)Plugin.UID, 30f, 2f, 1f, 1.3f);
 WeaponBase other = Host.Weapon(default, 10f, 1f, 1f, 1f);
+// The scene so far (the runner's object included) is not an effect.
 var scene = new HashSet<GameObject>(UnityEngine.Object.FindObjectsOfType<GameObject>());
 var enemies = new List<Enemy>();
 
@@ -47,8 +49,6 @@ foreach (string line in File.ReadLines(args[0]))
 }
 return 0;
 
-Animator MyPlayerAnimator() => Assets.Scripts.Actors.Player.MyPlayer.Instance.playerRenderer.animator;
-
 void Report()
 {
     Console.WriteLine($"t={Time.time:0.00}s");
@@ -56,7 +56,7 @@ void Report()
         Console.WriteLine($"  enemy {i + 1}: hp {enemies[i].hp:0.0}/{enemies[i].maxHp:0}{(enemies[i].IsDeadOrDyingNextFrame() ? " (dead)" : "")}");
     Console.WriteLine($"  animator: speed {animator.speed:0.00}, triggers [{string.Join(", ", animator.triggers)}]");
     var effects = UnityEngine.Object.FindObjectsOfType<GameObject>()
-        .Where(g => g.transform.parent == null && !scene.Contains(g) && g.GetComponent<ZenlaniaRunner>() == null)
+        .Where(g => g.transform.parent == null && !scene.Contains(g))
         .GroupBy(g => g.name).Select(g => $"{g.Key} x{g.Count()}");
     Console.WriteLine($"  objects: {string.Join(", ", effects.DefaultIfEmpty("none"))}");
 }
