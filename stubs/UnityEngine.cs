@@ -44,9 +44,9 @@ namespace UnityEngine
             go.SetActive(source.activeSelf);
             Transform t = go.transform, s = source.transform;
             t.localPosition = s.localPosition; t.localRotation = s.localRotation; t.localScale = s.localScale;
-            foreach (Renderer r in source.Components.OfType<Renderer>().ToList())
+            foreach (Renderer r in source.Components.OfType<Renderer>())
                 go.AddComponent<Renderer>().material = r.material == null ? null : new Material(r.material);
-            foreach (Transform child in s.Children.ToList()) Copy(child.gameObject).transform.SetParent(t, false);
+            foreach (Transform child in s.Children) Copy(child.gameObject).transform.SetParent(t, false);
             return go;
         }
 
