@@ -604,6 +604,7 @@ public class ZenlaniaRunner : MonoBehaviour
             if (r.root == null || age >= RadialLife)
             {
                 if (r.root != null) Destroy(r.root);
+                foreach (Material m in r.mats) Destroy(m);
                 _radials.RemoveAt(i);
                 continue;
             }
@@ -625,6 +626,7 @@ public class ZenlaniaRunner : MonoBehaviour
             if (s.root == null || age >= SliceLife)
             {
                 if (s.root != null) Destroy(s.root);
+                foreach (Material m in s.mats) Destroy(m);
                 _slices.RemoveAt(i);
                 continue;
             }
@@ -653,6 +655,7 @@ public class ZenlaniaRunner : MonoBehaviour
             if (g.go == null || f >= 1f)
             {
                 if (g.go != null) Destroy(g.go);
+                foreach (Material m in g.mats) Destroy(m);
                 _ghosts.RemoveAt(i);
                 continue;
             }
@@ -670,6 +673,7 @@ public class ZenlaniaRunner : MonoBehaviour
             if (s.go == null || f >= 1f)
             {
                 if (s.go != null) Destroy(s.go);
+                Destroy(s.m);
                 _sparks.RemoveAt(i);
                 continue;
             }

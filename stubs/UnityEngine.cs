@@ -26,6 +26,7 @@ namespace UnityEngine
                 foreach (Component c in go.Components) c._destroyed = true;
             }
             else if (obj is Component c) c.gameObject.Components.Remove(c);
+            else if (obj is Material m) Material.Live.Remove(m);
         }
 
         /// <summary>A deep copy with children, transforms and renderers, each renderer with its own material.</summary>
@@ -50,9 +51,9 @@ namespace UnityEngine
             return go;
         }
 
-        /// <summary>Every GameObject alive, active or not, or every component of type T on them.</summary>
+        /// <summary>Every GameObject alive, active or not, every component of type T on them, or every material alive.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            GameObject.Live.Cast<Object>().Concat(GameObject.Live.SelectMany(g => g.Components)).OfType<T>().ToArray();
+            GameObject.Live.Cast<Object>().Concat(GameObject.Live.SelectMany(g => g.Components)).Concat(Material.Live).OfType<T>().ToArray();
 
         /// <summary>A destroyed object equals null, as the engine's own objects do.</summary>
         public static bool operator ==(Object a, Object b)
@@ -99,10 +100,13 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() where T : Component =>
             Components.OfType<T>().Concat(transform.Children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
 
+        /// <summary>The one material that every primitive starts with.</summary>
+        private static readonly Material DefaultMaterial = new(Shader.Find("Standard"));
+
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<Renderer>().material = new Material(Shader.Find("Standard"));
+            go.AddComponent<Renderer>().material = DefaultMaterial;
             go.AddComponent<Collider>();
             return go;
         }
@@ -206,11 +210,13 @@ namespace UnityEngine
         public static Shader Find(string name) => new() { name = name };
     }
 
+    /// <summary>Lives until it is destroyed; destroying a GameObject leaves its renderers' materials alive.</summary>
     public class Material : Object
     {
+        internal static readonly List<Material> Live = new();
         public Color color = new(1f, 1f, 1f, 1f);
-        public Material(Shader shader) => name = shader.name;
-        public Material(Material source) { name = source.name; color = source.color; }
+        public Material(Shader shader) { name = shader.name; Live.Add(this); }
+        public Material(Material source) { name = source.name; color = source.color; Live.Add(this); }
     }
 
     public struct Color

@@ -79,6 +79,10 @@ public class JobTests
         Assert.Equal(1f, Fight.Animator.speed);
         Host.Wait(1f);
         Assert.Equal(0, new[] { "GravefangFallingSlash", "SlashGhost", "SlashSpark", "SlashPillar" }.Sum(Fight.Count));
+        // The next whole slam leaves no more materials alive than this one did.
+        int materials = Object.FindObjectsOfType<Material>().Length;
+        Fight.LandSlam();
+        Assert.Equal(materials, Object.FindObjectsOfType<Material>().Length);
     }
 
     [Theory]
