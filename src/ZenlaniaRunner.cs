@@ -157,7 +157,7 @@ public class ZenlaniaRunner : MonoBehaviour
     /// <summary>
     /// The size multiplier never drops below 0.3.
     /// </summary>
-    private float Size(WeaponBase w) => Mathf.Max(RadialTravel, w.GetValue(EStat.AttackAreaWidth));
+    private float Size(WeaponBase w) => Mathf.Max(0.3f, w.GetValue(EStat.AttackAreaWidth));
 
     /// <summary>Deal normal player weapon damage to one target.</summary>
     private void HitEnemy(Enemy e, float dmg, float kb, Vector3 dir, string src)
@@ -423,7 +423,7 @@ public class ZenlaniaRunner : MonoBehaviour
             float arc = (i + 0.5f) / ArcSegs;                          // tip to tail
             float ang = Mathf.Deg2Rad * (a0Deg + step * (i + 0.5f));
             // The width taper peaks near arc ≈ 0.4 and falls toward 0 at both ends.
-            float head = Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Pow(arc, 0.75f)), SliceLife); // long tapered swish
+            float head = Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Pow(arc, 0.75f)), 0.8f); // long tapered swish
             Vector3 pos = new(0, Mathf.Sin(ang), Mathf.Cos(ang));          // along the arc (starts level/forward)
             // Flipping by the step's sign keeps the quads facing the same way whichever way the
             // arc sweeps.
@@ -567,8 +567,7 @@ public class ZenlaniaRunner : MonoBehaviour
                     PoseRadial(r, 0f);
                 }
             }
-            // The spark count reuses the segment count, which is 16.
-            SpawnSparks(center + Vector3.up * 0.6f, Vector3.up, ArcSegs, size);
+            SpawnSparks(center + Vector3.up * 0.6f, Vector3.up, 16, size);
         }
         catch (Exception e) { Plugin.L.LogWarning("radial fx: " + e); }
     }
@@ -706,7 +705,7 @@ public class ZenlaniaRunner : MonoBehaviour
             w.mat.color = c;
         }
         // cursed orbs pulse gently while they're showing
-        float cue = RadialLife + 0.15f * Mathf.Sin(now * 8f);
+        float cue = 0.45f + 0.15f * Mathf.Sin(now * 8f);
         // The orb scale swings between 0.30 and 0.60, overriding the 0.55 set when the orb was
         // made.
         foreach (CurseState s in _cursed.Values)
