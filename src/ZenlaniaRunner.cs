@@ -226,15 +226,15 @@ public class ZenlaniaRunner : MonoBehaviour
         float kb = weapon.GetValue(EStat.KnockbackBase);
         float size = Size(weapon);
         float len = Plugin.SliceRange.Value * size, halfW = Plugin.SliceWidth.Value * size;
-        Vector3 so = player.transform.position; so.y = player.transform.position.y;
-        SpawnSliceWave(so, _aimDir, len, size);
+        Vector3 origin = player.transform.position;
+        SpawnSliceWave(origin, _aimDir, len, size);
 
         foreach (Enemy e in LiveEnemies())
         {
             // Hits are resolved once, when the wave spawns. The visible travel adds no more hits.
             // The box runs from 0.5 behind the player to len ahead, and each side is widened by
             // the foe's collider radius.
-            Vector3 d = e.transform.position - so; d.y = 0;
+            Vector3 d = e.transform.position - origin; d.y = 0;
             float along = Vector3.Dot(d, _aimDir);
             if (along < -0.5f || along > len + e.collider.radius) continue;
             // This is the perpendicular distance from the aim line.
@@ -528,8 +528,7 @@ public class ZenlaniaRunner : MonoBehaviour
         GameObject o = Prim(PrimitiveType.Cylinder, "SlashPillar", SlashOuter);
         o.transform.position = at + Vector3.up * 2f * size;
         o.transform.localScale = new Vector3(0.9f * size, 2f * size, 0.9f * size);
-        var g = new Ghost { go = o, mats = new() { o.GetComponent<Renderer>().material }, cols = new() { SlashOuter }, t0 = Time.time };
-        _ghosts.Add(g);
+        _ghosts.Add(new Ghost { go = o, mats = new() { o.GetComponent<Renderer>().material }, cols = new() { SlashOuter }, t0 = Time.time });
     }
 
     /// <summary>Automatic slam burst: two layered asymmetric light-slash rings (outward) plus a spark flare.</summary>
@@ -705,11 +704,11 @@ public class ZenlaniaRunner : MonoBehaviour
             w.mat.color = c;
         }
         // cursed orbs pulse gently while they're showing
-        float cue = 0.45f + 0.15f * Mathf.Sin(now * 8f);
+        float orbScale = 0.45f + 0.15f * Mathf.Sin(now * 8f);
         // The orb scale swings between 0.30 and 0.60, overriding the 0.55 set when the orb was
         // made.
         foreach (CurseState s in _cursed.Values)
-            if (s.fx != null) s.fx.transform.localScale = Vector3.one * cue;
+            if (s.fx != null) s.fx.transform.localScale = Vector3.one * orbScale;
     }
 
     private class Wave
